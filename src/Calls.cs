@@ -295,7 +295,7 @@ public class CallScene : MonoBehaviour {
         room.transform.SetParent(transform, false);
         room.AddComponent<MeshFilter>().sharedMesh = mesh;
         var mats = new Material[names.Count];
-        for (int i = 0; i < names.Count; i++) mats[i] = Level.Mat("Tex/" + names[i]);
+        for (int i = 0; i < names.Count; i++) mats[i] = Level.Mat("Tex/" + names[i], true);
         room.AddComponent<MeshRenderer>().sharedMaterials = mats;
 
         // --- props ---

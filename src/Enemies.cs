@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
+public enum Move { Punch, Finger, Fireball, Horns }
 /// <summary>
 /// KindOf maps the ids "01" to "08" onto these values in order; every other prefix becomes Headset.
+/// Declaration order sets which shuffled voice group each kind takes, so reordering or adding kinds
+/// changes the pairings.
 /// </summary>
 public enum EKind { Police, Suit, Dog, Warmer, Fused, Runner, Window, Noise, Headset }
 

@@ -581,7 +581,7 @@ public class Game : MonoBehaviour
         while (i < nodes.Count && !failed)
         {
             var n = nodes[i];
-            if (n.type == CallData.T.A) yield return PrintLine(n.alice, n.text, tick);
+            if (n.type == CallData.T.Line) yield return PrintLine(n.alice, n.text, tick);
             else if (n.type == CallData.T.Glitch) glitch = true;
             else if (n.type == CallData.T.Cut)
             {
@@ -1056,7 +1056,7 @@ public class Game : MonoBehaviour
             {
                 // Exit distances ignore height.
                 float d = Vector3.Distance(Flat(PlayerPos), Flat(level.exitPos));
-                if (level.exitKind == Level.ExitKind.Legacy && d < 1f) { StartCoroutine(UpgradeRoutine()); return; }
+                if (level.exitKind == Level.ExitKind.Door && d < 1f) { StartCoroutine(UpgradeRoutine()); return; }
                 if (level.exitKind == Level.ExitKind.OfficeDoor && d < 1f) { AfterLevel(2); return; }
                 if (level.exitKind == Level.ExitKind.Pharmacy && d < 4f && !pharmacyStarted) StartCoroutine(PharmacyRoutine());
                 if (level.exitKind == Level.ExitKind.Pharmacy && level.pharmacyCross != null)
@@ -1064,7 +1064,7 @@ public class Game : MonoBehaviour
                     var mr = level.pharmacyCross.GetComponentInChildren<MeshRenderer>();
                     // The pharmacy cross is lit for 0.6 s of every second.
                     bool on = (Time.time % 1f) < 0.6f;
-                    mr.sharedMaterial = Level.Mat(on ? "Story/pharmacy_cross_on" : "Story/pharmacy_cross_off");
+                    mr.sharedMaterial = Level.Mat(on ? "Story/pharmacy_cross_on" : "Story/pharmacy_cross_off", false);
                 }
                 // Entering the last room of the payphone level removes all living enemies. The
                 // drain stays off after that.
@@ -1125,7 +1125,7 @@ public class Game : MonoBehaviour
             // A solid collider that is not interactable stops the look. Trigger volumes are looked
             // through.
             if (iv == null) { if (!hit.collider.isTrigger) return; continue; }
-            if (iv.kind == Level.Kind.HeartPickup) hud.Hint("E: взять сердце", 0.1f);
+            if (iv.kind == Level.Kind.Pickup) hud.Hint("E: взять сердце", 0.1f);
             return;
         }
     }
@@ -1145,7 +1145,7 @@ public class Game : MonoBehaviour
                 if (hit.collider.GetComponent<Enemy>() != null) return;
                 continue;
             }
-            if (iv.kind == Level.Kind.HeartPickup)
+            if (iv.kind == Level.Kind.Pickup)
             {
                 hasHeart = true;
                 iv.level.TakeHeart();
