@@ -58,3 +58,41 @@ public abstract class Harness : IDisposable
         .Select(g => g.GetComponent<Text>()).Where(t => t != null && !string.IsNullOrEmpty(t.text)).ToList();
     protected static Text TextOf(string s) => Texts().FirstOrDefault(t => t.text == s);
 }
+
+/// <summary>Ways through the game that several tests share.</summary>
+public abstract class Play : Harness
+{
+    protected Play(bool keepSettings = false) : base(keepSettings) { }
+
+    protected static HudUI Hud => Field<HudUI>(G, "hud");
+    protected static GameUI Ui => Field<GameUI>(G, "ui");
+
+    /// <summary>Clicks through lines, picking the plate in place `slot` at each choice, until the call ends.</summary>
+    protected static void PlayCall(int slot = 0)
+    {
+        for (int n = 0; G.state == Game.St.Call && n < 400; n++)
+            Key(Hud.platesRoot.activeSelf ? "digit" + (slot + 1) : "space");
+    }
+
+    /// <summary>Clicks through lines until a choice shows.</summary>
+    protected static void ToChoice()
+    {
+        for (int n = 0; !Hud.platesRoot.activeSelf; n++) { Assert.True(n < 100, "no choice came"); Key("space"); }
+    }
+
+    /// <summary>«Играть», then call 1 by keys, into level 1.</summary>
+    protected static void StartLevel1()
+    {
+        Key("enter");
+        PlayCall();
+        Assert.Equal(Game.St.Play, G.state);
+    }
+
+    /// <summary>A click at a point of the 480×270 frame, in the screen's pixels.</summary>
+    protected static void ClickFrame(float x, float y, string button = "leftButton")
+    {
+        Mouse.current.Warp(new Vector2(x * Screen.width / 480f, y * Screen.height / 270f));
+        Engine.Frame();
+        Key(button);
+    }
+}

@@ -94,7 +94,7 @@ namespace UnityEngine.InputSystem
         /// <summary>The button of that control name, or null.</summary>
         public ButtonControl this[string name] => name == "leftButton" ? leftButton : name == "rightButton" ? rightButton : null;
         /// <summary>Host input: the pointer in screen pixels, and movement or scroll for the next frame.</summary>
-        public void Warp(Vector2 p) { position.next = p; }
+        public void Warp(Vector2 p) { delta.next += p - position.next; position.next = p; }
         public void Move(Vector2 d) { delta.next += d; }
         public void Scroll(Vector2 d) { scroll.next += d; }
 
