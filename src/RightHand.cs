@@ -305,7 +305,7 @@ public class RightHand : MonoBehaviour
     {
         // RaycastAll returns hits unordered. Sorting by distance makes pierce count the nearest
         // enemies first.
-        var hits = Physics.RaycastAll(from, dir, 80f, ~0, QueryTriggerInteraction.Ignore);
+        var hits = Physics.RaycastAll(from, dir, 80f, ~0, QueryTriggerInteraction.Collide);
         System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
         endPoint = from + dir * 80;
         int n = 0;
@@ -345,7 +345,7 @@ public class RightHand : MonoBehaviour
             {
                 // Sweeps only this frame's step, so hits are found along the whole path rather
                 // than just at the new position.
-                var hits = Physics.SphereCastAll(b.p, 0.1f, b.v.normalized, step.magnitude, ~0, QueryTriggerInteraction.Ignore);
+                var hits = Physics.SphereCastAll(b.p, 0.1f, b.v.normalized, step.magnitude, ~0, QueryTriggerInteraction.Collide);
                 System.Array.Sort(hits, (x, y) => x.distance.CompareTo(y.distance));
                 foreach (var h in hits)
                 {
