@@ -229,4 +229,22 @@ public class CombatTests : Play
         Assert.InRange(runners.Count, 2, 3);
         Assert.All(runners, r => Assert.Equal(("06_small_runner_b", EKind.Runner, true), (r.id, r.kind, r.aggro)));
     }
+
+    [Fact]
+    public void TheNoiseDrainsFireWhileWatchedAndMovesAfterThreeSecondsUnseen()
+    {
+        Arena("f2");
+        G.fire = 1;
+        var noise = G.level.SpawnEnemy("08_noise_a", new Vector3(0, 0, 5), Vector3.zero);
+        Wait(1);
+        Assert.Equal(0.9f, G.fire, 2);
+        Assert.Equal(0.35f, PixelView.I.glitchExtra);
+        var at = noise.transform.position;
+        UnityEngine.InputSystem.Mouse.current.Move(new Vector2(2250, 0)); Engine.Frame();   // turned away
+        Wait(2.9f);
+        Assert.Equal(at, noise.transform.position);
+        Wait(0.6f);
+        Assert.True((noise.transform.position - G.PlayerPos).magnitude >= 8);
+        Assert.InRange(G.fire, 0.88f, 0.901f);                  // no more drain unseen
+    }
 }

@@ -111,7 +111,6 @@ namespace UnityEngine
         public void SetFloat(string n, float v) { props[n] = v; }
         public void SetColor(string n, Color v) { props[n] = v; }
         public void SetTexture(string n, Texture v) { props[n] = v; }
-        public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0;
         public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
     }
 
@@ -139,7 +138,6 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> v) { vertices = v.ToArray(); }
         public void SetUVs(int channel, List<Vector2> v) { uv = v.ToArray(); }
         public void SetTriangles(List<int> t, int submesh) { subs[submesh] = t.ToArray(); version++; }
-        public int[] GetTriangles(int submesh) => subs[submesh];
         public void RecalculateBounds() { }
         public void RecalculateNormals() { }
     }
@@ -155,8 +153,6 @@ namespace UnityEngine
         public int sortingOrder;
         internal MaterialPropertyBlock block;
         public void SetPropertyBlock(MaterialPropertyBlock b) { block = b; }
-        /// <summary>The texture drawn: the property block's _MainTex over the material's.</summary>
-        public Texture DrawnTexture => block != null && block.props.TryGetValue("_MainTex", out var t) ? t as Texture : sharedMaterial?.mainTexture;
     }
 
     public class MeshRenderer : Renderer { }
@@ -207,10 +203,11 @@ namespace UnityEngine
 
     public class Font : Object
     {
+#pragma warning disable CS0067 // no font atlas is ever rebuilt here
         public static event Action<Font> textureRebuilt;
+#pragma warning restore CS0067
         public Material material { get; }
         public Font(string name) { this.name = name; }
-        internal static void Rebuilt(Font f) => textureRebuilt?.Invoke(f);
     }
 }
 
