@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -17,11 +16,7 @@ public class CallTests : Play
     static CallData.Node Choice(int call, int nth) => CallData.Get(call).Where(n => n.type == CallData.T.Choice).ElementAt(nth);
 
     /// <summary>Starts call idx through the game's own routine, as the story does.</summary>
-    static void StartCall(int idx)
-    {
-        var m = typeof(Game).GetMethod("CallRoutine", BindingFlags.Instance | BindingFlags.NonPublic);
-        G.StartCoroutine((IEnumerator)m.Invoke(G, new object[] { idx, false }));
-    }
+    static void StartCall(int idx) => G.StartCoroutine((IEnumerator)Invoke("CallRoutine", idx, false));
 
     [Fact]
     public void CallOnePlayedByKeysSetsTheRunAndLevelOneFollows()

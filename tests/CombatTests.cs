@@ -1,21 +1,17 @@
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
 public class CombatTests : Play
 {
     static RightHand Rhand => Field<RightHand>(G, "rhand");
-    static void Set(string field, object v) => typeof(Game).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(G, v);
 
     /// <summary>A level with every move open and its own enemies stilled.</summary>
     static void Arena(string fKey = "f3")
     {
         StartLevel1();
         Key(fKey);
-        Set("respawnT", 1000f);
-        foreach (var e in G.level.enemies) e.gameObject.SetActive(false);
-        foreach (var p in Object.FindObjectsByType<EProj>(FindObjectsSortMode.None)) Object.Destroy(p.gameObject);
+        Hush();
         G.player.Teleport(new Vector3(0, 0.05f, 1), 0);
         Engine.Frame();
     }

@@ -88,6 +88,21 @@ public abstract class Play : Harness
         Assert.Equal(Game.St.Play, G.state);
     }
 
+    protected static void Set(string field, object v) => typeof(Game).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(G, v);
+    protected static object Invoke(string method, params object[] args)
+        => typeof(Game).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(G, args);
+
+    /// <summary>The camera follows the look on the next frame, when the game reads it.</summary>
+    protected static void Look(float dx, float dy) { Mouse.current.Move(new Vector2(dx, dy)); Engine.Frame(); Engine.Frame(); }
+
+    /// <summary>Stills every enemy but the scripted cop, ends their shots in flight and holds off respawns, so that nothing hurts.</summary>
+    protected static void Hush()
+    {
+        Set("respawnT", 1000f);
+        foreach (var e in G.level.enemies.Where(x => x != G.level.cop)) e.gameObject.SetActive(false);
+        foreach (var p in UnityEngine.Object.FindObjectsByType<EProj>(FindObjectsSortMode.None)) UnityEngine.Object.Destroy(p.gameObject);
+    }
+
     /// <summary>A click at a point of the 480×270 frame, in the screen's pixels.</summary>
     protected static void ClickFrame(float x, float y, string button = "leftButton")
     {

@@ -6,17 +6,7 @@ using Xunit;
 
 public class LevelTests : Play
 {
-    static void Invoke(string method, params object[] args)
-        => typeof(Game).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(G, args);
-    /// <summary>The camera follows the look on the next frame, when the game reads it.</summary>
-    static void Look(float dx, float dy) { Mouse.current.Move(new Vector2(dx, dy)); Engine.Frame(); Engine.Frame(); }
-    /// <summary>Stills every enemy but the scripted cop, ends their shots in flight and holds off respawns, so that nothing hurts.</summary>
-    static void Hush()
-    {
-        typeof(Game).GetField("respawnT", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(G, 1000f);
-        foreach (var e in G.level.enemies.Where(x => x != G.level.cop)) e.gameObject.SetActive(false);
-        foreach (var p in Object.FindObjectsByType<EProj>(FindObjectsSortMode.None)) Object.Destroy(p.gameObject);
-    }
+    /// <summary>Kills every enemy but the scripted cop, with nothing left to hurt the player.</summary>
     static void KillAll()
     {
         Hush();

@@ -1,13 +1,9 @@
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 
 public class StoryTests : Play
 {
-    static void Set(string field, object v) => typeof(Game).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(G, v);
-    static void Look(float dx, float dy) { Mouse.current.Move(new Vector2(dx, dy)); Engine.Frame(); Engine.Frame(); }
     static CallScene Room => Field<CallScene>(G, "room");
 
     /// <summary>The last stage of a level, reached by the game's own stage exits and first cards.</summary>
@@ -24,9 +20,7 @@ public class StoryTests : Play
             Key("digit1");
             Until(() => G.state == Game.St.Play && G.stage == stage + 1, 2, "the next stage");
         }
-        Set("respawnT", 1000f);
-        foreach (var e in G.level.enemies) e.gameObject.SetActive(false);
-        foreach (var p in Object.FindObjectsByType<EProj>(FindObjectsSortMode.None)) Object.Destroy(p.gameObject);
+        Hush();
     }
 
     /// <summary>Stands in front of the exit, the given metres in, facing it.</summary>
