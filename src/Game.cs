@@ -563,7 +563,7 @@ public class Game : MonoBehaviour
         var nodes = CallData.Get(idx);
         // Resuming from the payphone starts at node 2 because PayphoneRoutine has already printed
         // nodes 0 and 1 of call 2.
-        int i = continueFromPayphone ? 2 : 0;
+        int i = continueFromPayphone ? CallData.Call3PayphoneLines : 0;
         // A shared per-frame update passed into PrintLine, so the room camera, monitor timer,
         // phone hand and glitch keep animating while text types out.
         Action tick = () =>
@@ -637,7 +637,7 @@ public class Game : MonoBehaviour
                 if (wall <= 0.001f)
                 {
                     failed = true;
-                    yield return PrintLine(false, "Значит, и вы такая же, как они... Ладно, Алиса. Я найду, где ты сидишь. Я приду за тобой.", tick);
+                    yield return PrintLine(false, CallData.Rage, tick);
                     hud.dialog.text = "";
                     for (float t = 0; t < 0.6f; t += Time.deltaTime) { tick(); yield return null; }
                     break;
@@ -748,7 +748,7 @@ public class Game : MonoBehaviour
         var nodes = CallData.Get(2);
         // During the payphone lines the view is held on the target every frame.
         Action tick = () => { player.yaw = y1; player.pitch = p1; };
-        for (int i = 0; i < 2; i++) yield return PrintLine(nodes[i].alice, nodes[i].text, tick);
+        for (int i = 0; i < CallData.Call3PayphoneLines; i++) yield return PrintLine(nodes[i].alice, nodes[i].text, tick);
         hud.dialog.text = "";
 
         for (float t = 0; t < 0.7f; t += Time.deltaTime)
