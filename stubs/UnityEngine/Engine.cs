@@ -52,7 +52,7 @@ namespace UnityEngine
             Canvas.ForceUpdateCanvases();
             foreach (var b in Live()) b.Message("Update");
             foreach (var c in coroutines.ToArray())
-                if (!c.stopped && c.frame < Time.frameCount && c.owner.isActiveAndEnabled && c.Step()) c.stopped = true;
+                if (!c.stopped && c.frame < Time.frameCount && c.Step()) c.stopped = true;
             coroutines.RemoveAll(c => c.stopped);
             foreach (var b in Live()) b.Message("LateUpdate");
             RenderPipelineManager.RenderCameras();

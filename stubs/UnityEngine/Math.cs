@@ -148,7 +148,7 @@ namespace UnityEngine
             float f = 1 / MathF.Tan(fov * Mathf.Deg2Rad / 2);
             return new Matrix4x4 { m00 = f / aspect, m11 = f, m22 = (far + near) / (near - far), m23 = 2 * far * near / (near - far), m32 = -1 };
         }
-        public Vector4 Mul(Vector4 v) => new Vector4(
+        internal Vector4 Mul(Vector4 v) => new Vector4(
             m00 * v.x + m01 * v.y + m02 * v.z + m03 * v.w, m10 * v.x + m11 * v.y + m12 * v.z + m13 * v.w,
             m20 * v.x + m21 * v.y + m22 * v.z + m23 * v.w, m30 * v.x + m31 * v.y + m32 * v.z + m33 * v.w);
     }
@@ -176,7 +176,6 @@ namespace UnityEngine
         public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2 * t * t * t + 3 * t * t; return to * t + from * (1 - t); }
         public static float Sign(float v) => v >= 0 ? 1 : -1;
         public static float Sin(float v) => MathF.Sin(v);
-        public static float Cos(float v) => MathF.Cos(v);
         public static float Tan(float v) => MathF.Tan(v);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Sqrt(float v) => MathF.Sqrt(v);

@@ -209,7 +209,6 @@ namespace UnityEngine
 
         public virtual Vector3 localPosition { get => lp; set => lp = value; }
         public Transform parent => parentT;
-        public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
 
         public void SetParent(Transform p) => SetParent(p, true);

@@ -111,7 +111,7 @@ namespace UnityEngine
         public void SetFloat(string n, float v) { props[n] = v; }
         public void SetColor(string n, Color v) { props[n] = v; }
         public void SetTexture(string n, Texture v) { props[n] = v; }
-        public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
+        Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
     }
 
     public class MaterialPropertyBlock

@@ -165,9 +165,9 @@ namespace UnityEngine.UI
         public VerticalWrapMode verticalOverflow;
         public bool supportRichText = true;
 
-        public const float Advance = 0.5f, LineHeight = 1.2f;
+        const float Advance = 0.5f, LineHeight = 1.2f;
         /// <summary>The text as shown: rich-text tags are not counted.</summary>
-        public string VisibleText => supportRichText ? Regex.Replace(text ?? "", "<[^>]+>", "") : text ?? "";
+        string VisibleText => supportRichText ? Regex.Replace(text ?? "", "<[^>]+>", "") : text ?? "";
 
         /// <summary>The widest hard-broken line.</summary>
         public float preferredWidth
@@ -177,7 +177,7 @@ namespace UnityEngine.UI
         /// <summary>The lines times the line height, wrapping at the rect's width under Wrap.</summary>
         public float preferredHeight => Lines().Count * LineHeight * fontSize;
 
-        public List<string> Lines()
+        List<string> Lines()
         {
             var res = new List<string>();
             int max = horizontalOverflow == HorizontalWrapMode.Wrap ? Math.Max(1, (int)(rectTransform.rect.width / (Advance * fontSize))) : int.MaxValue;
