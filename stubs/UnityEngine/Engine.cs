@@ -50,11 +50,11 @@ namespace UnityEngine
             Time.Advance(FrameStep);
             Keyboard.current.Advance(); Mouse.current.Advance();
             Canvas.ForceUpdateCanvases();
-            foreach (var b in Live()) b.Message("Update");
+            foreach (var b in Live()) if (b.isActiveAndEnabled) b.Message("Update");
             foreach (var c in coroutines.ToArray())
                 if (!c.stopped && c.frame < Time.frameCount && c.Step()) c.stopped = true;
             coroutines.RemoveAll(c => c.stopped);
-            foreach (var b in Live()) b.Message("LateUpdate");
+            foreach (var b in Live()) if (b.isActiveAndEnabled) b.Message("LateUpdate");
             RenderPipelineManager.RenderCameras();
             FlushDestroys();
         }
@@ -105,8 +105,8 @@ namespace UnityEngine
 
         static void Kill(GameObject g, bool active)
         {
-            foreach (var ch in g.transform.children) Kill(ch.gameObject, active && ch.gameObject.activeSelf);
-            foreach (var c in g.components)
+            foreach (var ch in g.transform.children.ToArray()) Kill(ch.gameObject, active && ch.gameObject.activeSelf);
+            foreach (var c in g.components.ToArray())
             {
                 if (c is MonoBehaviour mb && mb.awoken)
                 {
