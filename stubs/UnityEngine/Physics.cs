@@ -248,15 +248,15 @@ namespace UnityEngine
             int steps = Mathf.Max(1, Mathf.CeilToInt(motion.magnitude / (radius * 0.5f)));
             var pos = transform.position;
             int spheres = Mathf.Max(2, Mathf.CeilToInt(2 * Half / radius) + 1);
+            var solids = Collider.all.FindAll(c => c != this && !c.isTrigger && c.Live);
             for (int s = 0; s < steps; s++)
             {
                 pos += motion / steps;
                 for (int k = 0; k < spheres; k++)
                 {
                     float y = center.y - Half + 2 * Half * k / (spheres - 1);
-                    foreach (var col in Collider.all.ToArray())
+                    foreach (var col in solids)
                     {
-                        if (col == this || col.isTrigger || !col.Live) continue;
                         var c = pos + new Vector3(center.x, y, center.z);
                         var push = col.Push(ref c, radius);
                         if (push == Vector3.zero) continue;

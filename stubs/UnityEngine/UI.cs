@@ -117,7 +117,7 @@ namespace UnityEngine
             rt.sizeDelta = new Vector2(cam.pixelWidth, cam.pixelHeight);
             rt.rotation = t.rotation;
             rt.position = t.position + t.forward * plane;
-            float s = cam.orthographic ? 2 * cam.orthographicSize / cam.pixelHeight : 2 * plane * Mathf.Tan(cam.fieldOfView * Mathf.Deg2Rad / 2) / cam.pixelHeight;
+            float s = 2 * cam.orthographicSize / cam.pixelHeight;   // the game's UI camera is orthographic
             rt.localScale = new Vector3(s, s, s);
         }
     }
