@@ -111,28 +111,6 @@ public class CallTests : Play
     }
 
     [Fact]
-    public void CallsTwoAndThreeEndIntoLevelsTwoAndThree()
-    {
-        Run.NewGame();
-        StartCall(1);
-        bool glitch = false;
-        for (int n = 0; G.state == Game.St.Call && n < 400; n++)
-        {
-            Key(Hud.platesRoot.activeSelf ? "digit2" : "space");
-            glitch |= PixelView.I.glitchExtra > 0;
-        }
-        Assert.True(glitch);
-        Assert.Equal((Game.St.Play, 1), (G.state, G.lvl));
-        Assert.True(Run.Has(Move.Fireball));
-
-        StartCall(2);
-        Wait(1);
-        Assert.Contains(Texts(), t => t.text.StartsWith("ТАКСОФОН"));
-        PlayCall();
-        Assert.Equal((Game.St.Play, 2), (G.state, G.lvl));
-    }
-
-    [Fact]
     public void TextBetweenAsterisksTurnsItalicOnceTheLineIsComplete()
     {
         Run.NewGame();

@@ -52,8 +52,15 @@ public class StoryTests : Play
         Assert.Equal(Game.St.Call, G.state);
         Wait(1);
         Assert.Contains(Texts(), t => t.text.StartsWith("НОМЕР СКРЫТ"));
-        PlayCall();
+        bool glitch = false;
+        for (int n = 0; G.state == Game.St.Call && n < 400; n++)
+        {
+            Key(Hud.platesRoot.activeSelf ? "digit2" : "space");
+            glitch |= PixelView.I.glitchExtra > 0;
+        }
+        Assert.True(glitch);                                    // call 2 glitches before it is cut off
         Assert.Equal((Game.St.Play, 1), (G.state, G.lvl));
+        Assert.True(Run.Has(Move.Fireball));
     }
 
     [Fact]
@@ -97,6 +104,7 @@ public class StoryTests : Play
         Until(() => G.state == Game.St.Call, 3, "the office");
         Assert.Null(G.level);
         Wait(1);
+        Assert.Contains(Texts(), t => t.text.StartsWith("ТАКСОФОН"));
         Assert.Equal("Я вас слушаю. Вы запыхались. Что с вами сейчас?", Field<System.Collections.Generic.List<UnityEngine.UI.Text>>(Hud, "plateTexts").Select(t => t.text).FirstOrDefault(t => t.StartsWith("Я вас")));
         PlayCall();
         Assert.Equal((Game.St.Play, 2), (G.state, G.lvl));
