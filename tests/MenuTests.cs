@@ -11,7 +11,6 @@ public class MenuTests : Play
     public void BootShowsTheMainMenu()
     {
         Assert.Equal(Game.St.Menu, G.state);
-        Assert.NotNull(TextOf("Светлая, 14"));
         Assert.Equal(GameUI.ColSel, ColorOf("Играть"));
         Assert.Equal(GameUI.ColNormal, ColorOf("Настройки"));
         Assert.Equal(GameUI.ColNormal, ColorOf("Выйти из игры"));

@@ -25,7 +25,7 @@ public class PauseTests : Play
         Key("downArrow"); Key("downArrow"); Key("enter");       // «Главное меню»
         Assert.Equal(Game.St.Menu, G.state);
         Assert.Null(G.level);
-        Assert.NotNull(TextOf("Светлая, 14"));
+        Assert.NotNull(TextOf("Играть"));
     }
 
     [Fact]

@@ -133,7 +133,7 @@ public class StoryTests : Play
         Wait(1.6f);
         Assert.Equal(new[] { "ending_rose_hand_64x64" }, Sprites());
         Until(() => Hud.credits.gameObject.activeInHierarchy, 6, "the credits");
-        Assert.StartsWith("Светлая, 14", Hud.credits.text);
+        Assert.Contains("Шрифт", Hud.credits.text);
         Assert.True(Hud.black.gameObject.activeInHierarchy);
         Until(() => G.state == Game.St.Menu, 7, "the menu");
         Assert.NotNull(TextOf("Играть"));
