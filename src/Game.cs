@@ -16,6 +16,7 @@ public class Game : MonoBehaviour
     public enum St { Menu, Play, Pause, Settings, Inspect, Transition, Dying, Call, Upgrade, Scripted, Ending }
     public St state;
     St settingsReturn, pauseReturn;
+    bool pauseInput;
 
     PixelView view;
     public Player player;
@@ -52,7 +53,7 @@ public class Game : MonoBehaviour
     static readonly string[] UpIcon = { "", "01_hand_recycle", "02_hourglass_flame", "03_skull_flame", "04_flame_minus", "05_five_fireballs", "06_horns_speed", "07_ray_pierce", "08_fist_two_flames", "09_wax_shield", "10_foot_slide" };
 
     UnityEngine.Font pixelFontAsset, normalFont, gameFont;
-    public Font Font => (pixelFont && normalFont != null) ? normalFont : (gameFont != null ? gameFont : Resources.Load<Font>("Fonts/EpilepsySans"));
+    public Font Font => (!pixelFont && normalFont != null) ? normalFont : (gameFont != null ? gameFont : Resources.Load<Font>("Fonts/EpilepsySans"));
     readonly Dictionary<Text, int> baseSize = new Dictionary<Text, int>();
 
     public bool InLevel => level != null && state == St.Play;
@@ -272,6 +273,7 @@ public class Game : MonoBehaviour
         Time.timeScale = 0;
         ui.ShowOnly(ui.pausePanel);
         Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
+        pauseInput = player.inputEnabled;
         player.inputEnabled = false;
         UpdateMusicVolume();
     }
@@ -292,7 +294,8 @@ public class Game : MonoBehaviour
         bool hideable = play || (state == St.Call && !choosing) || state == St.Ending;
         Cursor.lockState = hideable ? CursorLockMode.Locked : CursorLockMode.None;
         Cursor.visible = !hideable;
-        player.inputEnabled = play;
+        // A scripted scene gets back the input it had before the pause.
+        player.inputEnabled = state == St.Play || (state == St.Scripted && pauseInput);
         UpdateMusicVolume();
     }
 

@@ -142,7 +142,7 @@ public class GameUI : MonoBehaviour {
       // Shrinks the certificate text one point at a time until its widest line fits the zone width
       // and its height fits under the title. The floor is 6. At 13 the title becomes 26 and takes
       // 30 px, so 110 of the 140 px are left for the body.
-      while (sz > 6 && (closeupText.preferredWidth > reg.width || closeupText.preferredHeight > reg.height - sz * 2)) { sz--; closeupText.fontSize = sz; }
+      while (sz > 6 && (closeupText.preferredWidth > reg.width || closeupText.preferredHeight > reg.height - sz * 2 - 4)) { sz--; closeupText.fontSize = sz; }
       closeupTitle.fontSize = sz * 2;
       int th = closeupTitle.fontSize + 4;
       SetZone(closeupTitle.rectTransform, reg.x, reg.y, reg.width, th);

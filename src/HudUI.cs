@@ -53,6 +53,7 @@ public class HudUI : MonoBehaviour
             var node = new GameObject("plate" + i, typeof(RectTransform)); node.layer = 5;
             node.transform.SetParent(platesRoot.transform, false);
             var img = node.AddComponent<Image>();
+            img.sprite = plateSpr; img.type = Image.Type.Sliced;
             img.color = PlateCol;
             plates.Add(img);
             var txt = MakeText(node.transform, "", 13, AliceCol, TextAnchor.MiddleCenter);

@@ -190,7 +190,7 @@ public partial class Level : MonoBehaviour {
                 // the room it leaves, and the new room may touch its corridor. Everything else
                 // must keep a gap of at least one cell.
                 if (Overlaps(corr, end) || Overlaps(nr, corr)) continue;
-                AddRect(corr, office ? Style.Office : Style.Corridor);
+                AddRect(corr, Style.Corridor);
                 AddRect(nr, office ? Style.Office : Style.Room);
                 end = nr; nd = d; placed = true; roomList.Add(nr);
             }
@@ -211,7 +211,7 @@ public partial class Level : MonoBehaviour {
                     Vector2Int d = Dirs[rng.Next(4)];
                     Attach(from, d, R(4,8), R(6,10), R(6,10), out var c2, out var n2);
                     if (Overlaps(c2, from) || Overlaps(n2, c2)) continue;
-                    AddRect(c2, office ? Style.Office : Style.Corridor);
+                    AddRect(c2, Style.Corridor);
                     AddRect(n2, office ? Style.Office : Style.Room);
                     break; // тупиковая ветка
                 }
@@ -274,7 +274,7 @@ public partial class Level : MonoBehaviour {
         rects.Add((r, s)); int idx = rects.Count - 1;
         // The wallpaper is rolled when the region is added and read later by WallColumn. Every
         // Office region must pass through here first.
-        if (s == Style.Office) officeWall[idx] = (rng.Next(2)==0) ? "13_damask_wallpaper" : "15_cubicle_fabric";
+        if (s == Style.Office || office) officeWall[idx] = (rng.Next(2)==0) ? "13_damask_wallpaper" : "15_cubicle_fabric";
         for (int x = r.xMin; x < r.xMax; x++)
             for (int y = r.yMin; y < r.yMax; y++)
                 cells[new Vector2Int(x, y)] = idx;
@@ -333,10 +333,10 @@ public partial class Level : MonoBehaviour {
     string V(string b) => b + "_" + "abc"[rng.Next(3)];
 
     string FloorTex(Style s) => s == Style.SecondsRoom ? "14_herringbone_parquet"
-        : s == Style.Office ? "11_office_carpet"
+        : (s == Style.Office || office) ? "11_office_carpet"
         : (lvl==0? "01_wet_asphalt" : lvl==1? "06_terrazzo" : "10_parking_line");
 
-    string CeilTex(Style s) => (s == Style.SecondsRoom || s == Style.Office) ? "12_office_ceiling"
+    string CeilTex(Style s) => (s == Style.SecondsRoom || s == Style.Office || office) ? "12_office_ceiling"
         : (lvl==0? V("04b_cloud_sky") : "07_fluorescent_ceiling");
 
     // содержимое столбца стен по сегментам (нижний→верхний)
@@ -346,7 +346,7 @@ public partial class Level : MonoBehaviour {
         int n = (int)wallH;
         var res = new string[n];
         if (s == Style.SecondsRoom) { for (int i=0;i<n;i++) res[i] = "13_damask_wallpaper"; return res; }
-        if (s == Style.Office) { for (int i=0;i<n;i++) res[i] = officeWall[region]; return res; }
+        if (s == Style.Office || office) { for (int i=0;i<n;i++) res[i] = officeWall[region]; return res; }
         if (lvl == 0) {
             bool torn = rng.NextDouble() < 0.25;
             for (int i=0;i<n;i++) res[i] = torn ? V("03_torn_posters") : "02_dirty_brick";

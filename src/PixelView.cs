@@ -115,7 +115,12 @@ public class PixelView : MonoBehaviour
         RenderPipelineManager.beginCameraRendering += OnBeginCam;
     }
 
-    void OnDestroy() { RenderPipelineManager.beginCameraRendering -= OnBeginCam; }
+    void OnDestroy()
+    {
+        RenderPipelineManager.beginCameraRendering -= OnBeginCam;
+        // The view made its render textures and materials, so they go with it.
+        foreach (var o in new Object[] { rtWorld, rtBloomA, rtBloomB, rtFinal, rtUI, bloomMat, compMat }) Destroy(o);
+    }
 
     static RenderTexture MakeRT(int w, int h, int depth)
     {

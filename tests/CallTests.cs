@@ -66,6 +66,8 @@ public class CallTests : Play
         var rt = Plates[slot].rectTransform;
         float y = 135 + rt.anchoredPosition.y - rt.sizeDelta.y / 2;
         Assert.True(rt.sizeDelta.y >= PlateTexts[slot].preferredHeight);
+        Assert.Equal("02_answer_plate_240x24", Plates[slot].sprite.name);
+        Assert.Equal(Image.Type.Sliced, Plates[slot].type);
         Mouse(240, y);
         Assert.Equal(Level.Hex("3D5A80"), Plates[slot].color);
         Assert.Equal(new Color32(20, 24, 33, 255), (Color32)Plates[0].color);

@@ -141,7 +141,12 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => (RectTransform)transform;
     }
 
-    public class Image : Graphic { public Sprite sprite; }
+    public class Image : Graphic
+    {
+        public enum Type { Simple, Sliced }
+        public Sprite sprite;
+        public Type type;
+    }
 
     public class RawImage : Graphic
     {
