@@ -28,7 +28,7 @@ public class GameUI : MonoBehaviour {
     Font.textureRebuilt += f => { if (f == font && f.material.mainTexture != null) f.material.mainTexture.filterMode = FilterMode.Point; };
     // Layer 5 is Unity's built-in UI layer. New GameObjects start on layer 0, so every created
     // object sets it.
-    var cgo = new GameObject("UICanvas") { layer = 5 };
+    var cgo = new GameObject("UICanvas") { layer = PixelView.UILayer };
     cgo.transform.SetParent(transform, false);
     canvas = cgo.AddComponent<Canvas>();
     canvas.renderMode = RenderMode.ScreenSpaceCamera;
@@ -54,7 +54,7 @@ public class GameUI : MonoBehaviour {
 
     // ---- пауза ----
     pausePanel = Panel("Pause", false, ColBg);
-    var band = new GameObject("band", typeof(RectTransform)) { layer = 5 };
+    var band = new GameObject("band", typeof(RectTransform)) { layer = PixelView.UILayer };
     band.transform.SetParent(pausePanel.transform, false);
     var bi = band.AddComponent<Image>(); bi.color = ColBg;
     // The pause panel has no full background. This 220×100 strip covers the items, which span y 35
@@ -64,7 +64,7 @@ public class GameUI : MonoBehaviour {
 
     // ---- крупный план: картинка с заголовком и текстом ----
     closeupPanel = Panel("Closeup", false, Color.black);
-    var img = new GameObject("img", typeof(RectTransform)) { layer = 5 };
+    var img = new GameObject("img", typeof(RectTransform)) { layer = PixelView.UILayer };
     img.transform.SetParent(closeupPanel.transform, false);
     closeupImg = img.AddComponent<RawImage>();
     Stretch(closeupImg.rectTransform);
@@ -79,7 +79,7 @@ public class GameUI : MonoBehaviour {
   }
 
   GameObject Panel(string n, bool bg, Color c) {
-    var go = new GameObject(n, typeof(RectTransform)) { layer = 5 };
+    var go = new GameObject(n, typeof(RectTransform)) { layer = PixelView.UILayer };
     go.transform.SetParent(root, false);
     Stretch((RectTransform)go.transform);
     if (bg) go.AddComponent<Image>().color = c;
@@ -88,7 +88,7 @@ public class GameUI : MonoBehaviour {
   static void Stretch(RectTransform r) { r.anchorMin = Vector2.zero; r.anchorMax = Vector2.one; r.offsetMin = r.offsetMax = Vector2.zero; }
   static void Place(RectTransform r, float x, float y, float w, float h) { r.anchorMin = r.anchorMax = new Vector2(0.5f, 0.5f); r.pivot = new Vector2(0.5f, 0.5f); r.anchoredPosition = new Vector2(x, y); r.sizeDelta = new Vector2(w, h); }
   Text MakeText(Transform parent, string s, int size, Color c, TextAnchor a) {
-    var go = new GameObject("text", typeof(RectTransform)) { layer = 5 };
+    var go = new GameObject("text", typeof(RectTransform)) { layer = PixelView.UILayer };
     go.transform.SetParent(parent, false);
     var t = go.AddComponent<Text>();
     t.font = font; t.fontSize = size; t.color = c; t.alignment = a; t.text = s; t.horizontalOverflow = HorizontalWrapMode.Overflow; t.verticalOverflow = VerticalWrapMode.Overflow;

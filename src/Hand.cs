@@ -33,7 +33,7 @@ public class Hand : MonoBehaviour
         if (Mat2D == null) Mat2D = new Material(Shader.Find("Svet/Unlit2D"));
         var go = new GameObject("Hand");
         go.transform.SetParent(parent, false);
-        go.layer = 8;
+        go.layer = PixelView.HandLayer;
         var h = go.AddComponent<Hand>();
         h.Build();
         return h;
@@ -44,7 +44,7 @@ public class Hand : MonoBehaviour
 
     SpriteRenderer Layer(string n, Sprite s, int order, Transform parent)
     {
-        var go = new GameObject(n) { layer = 8 };
+        var go = new GameObject(n) { layer = PixelView.HandLayer };
         go.transform.SetParent(parent, false);
         var sr = go.AddComponent<SpriteRenderer>();
         sr.sprite = s; sr.sortingOrder = order; sr.sharedMaterial = Mat2D;
@@ -53,7 +53,7 @@ public class Hand : MonoBehaviour
 
     void Build()
     {
-        root = new GameObject("HandRoot").transform; root.gameObject.layer = 8;
+        root = new GameObject("HandRoot").transform; root.gameObject.layer = PixelView.HandLayer;
         root.SetParent(transform, false);
         var pal = FireSim.LoadPalette();
         fire = new FireSim(16f, -40f, 256, 360, pal);

@@ -29,7 +29,7 @@ public class HudUI : MonoBehaviour
     {
         font = f;
         // Layer 5 is Unity's built-in UI layer; every node here uses it.
-        var go = new GameObject("HudCanvas"); go.layer = 5; go.transform.SetParent(transform, false);
+        var go = new GameObject("HudCanvas"); go.layer = PixelView.UILayer; go.transform.SetParent(transform, false);
         canvas = go.AddComponent<Canvas>(); canvas.renderMode = RenderMode.ScreenSpaceCamera;
         canvas.worldCamera = uiCam; canvas.planeDistance = 4; canvas.pixelPerfect = true; canvas.sortingOrder = 5;
         // Constant pixel size at scale 1 means every size and position below is in canvas pixels.
@@ -50,7 +50,7 @@ public class HudUI : MonoBehaviour
         var plateSpr = Sprite.Create(plateTex, new Rect(0, 0, plateTex.width, plateTex.height), new Vector2(.5f, .5f), 1, 0, SpriteMeshType.FullRect, new Vector4(8, 8, 8, 8));
         for (int i = 0; i < 3; i++)
         {
-            var node = new GameObject("plate" + i, typeof(RectTransform)); node.layer = 5;
+            var node = new GameObject("plate" + i, typeof(RectTransform)); node.layer = PixelView.UILayer;
             node.transform.SetParent(platesRoot.transform, false);
             var img = node.AddComponent<Image>();
             img.sprite = plateSpr; img.type = Image.Type.Sliced;
@@ -63,11 +63,11 @@ public class HudUI : MonoBehaviour
             bg.anchorMin = Vector2.zero; bg.anchorMax = Vector2.one; bg.offsetMin = new Vector2(10, 3); bg.offsetMax = new Vector2(-10, -3);
             plateTexts.Add(txt);
         }
-        var fuse = new GameObject("fuse", typeof(RectTransform)); fuse.layer = 5;
+        var fuse = new GameObject("fuse", typeof(RectTransform)); fuse.layer = PixelView.UILayer;
         fuse.transform.SetParent(platesRoot.transform, false);
         fuseCord = fuse.AddComponent<RawImage>(); fuseCord.texture = Resources.Load<Texture2D>("UI/05_fuse_cord_240x8");
         fuseCord.material = plateMat;
-        var tip = new GameObject("tip", typeof(RectTransform)); tip.layer = 5;
+        var tip = new GameObject("tip", typeof(RectTransform)); tip.layer = PixelView.UILayer;
         tip.transform.SetParent(platesRoot.transform, false);
         var tipTex = Resources.Load<Texture2D>("UI/06_fuse_charred_tip_8x8");
         fuseTip = tip.AddComponent<Image>(); fuseTip.sprite = Sprite.Create(tipTex, new Rect(0, 0, 8, 8), new Vector2(.5f, .5f), 1);
@@ -78,11 +78,11 @@ public class HudUI : MonoBehaviour
         var cardTex = Resources.Load<Texture2D>("UI/01_upgrade_card_96x128");
         for (int i = 0; i < 3; i++)
         {
-            var go2 = new GameObject("card" + i, typeof(RectTransform)); go2.layer = 5;
+            var go2 = new GameObject("card" + i, typeof(RectTransform)); go2.layer = PixelView.UILayer;
             go2.transform.SetParent(cardsRoot.transform, false);
             var ri = go2.AddComponent<RawImage>(); ri.texture = cardTex; ri.material = cardMat;
             Place(ri.rectTransform, -112 + 112 * i, 0, 96, 128);
-            var icon = new GameObject("icon", typeof(RectTransform)) { layer = 5 };
+            var icon = new GameObject("icon", typeof(RectTransform)) { layer = PixelView.UILayer };
             icon.transform.SetParent(go2.transform, false);
             var iri = icon.AddComponent<RawImage>();
             var irt = iri.rectTransform; irt.anchorMax = irt.anchorMin = new Vector2(0, 1); irt.pivot = new Vector2(0, 1);
@@ -109,7 +109,7 @@ public class HudUI : MonoBehaviour
         Place(bigText.rectTransform, 0, 40, 460, 50);
         TextBg.Add(bigText, false, 4f, null);
         // black overlay
-        var bk = new GameObject("black", typeof(RectTransform)); bk.layer = 5; bk.transform.SetParent(root, false);
+        var bk = new GameObject("black", typeof(RectTransform)); bk.layer = PixelView.UILayer; bk.transform.SetParent(root, false);
         black = bk.AddComponent<Image>(); black.color = Color.black;
         var brt = black.rectTransform; brt.anchorMin = Vector2.zero; brt.anchorMax = Vector2.one; brt.offsetMax = brt.offsetMin = Vector2.zero;
         bk.SetActive(false);
@@ -120,7 +120,7 @@ public class HudUI : MonoBehaviour
     }
 
     GameObject Node(string n) {
-        var go = new GameObject(n, typeof(RectTransform)) { layer = 5 };
+        var go = new GameObject(n, typeof(RectTransform)) { layer = PixelView.UILayer };
         go.transform.SetParent(root, false);
         var rt = (RectTransform)go.transform; rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one; rt.offsetMin = rt.offsetMax = Vector2.zero;
         return go;
@@ -131,7 +131,7 @@ public class HudUI : MonoBehaviour
     static void SetPal(Material m, Color[] p) { m.SetColor("_P0", p[0]); m.SetColor("_P1", p[1]); m.SetColor("_P2", p[2]); m.SetColor("_P3", p[3]); }
 
     Text MakeText(Transform parent, string s, int size, Color c, TextAnchor a) {
-        var go = new GameObject("text", typeof(RectTransform)) { layer = 5 };
+        var go = new GameObject("text", typeof(RectTransform)) { layer = PixelView.UILayer };
         go.transform.SetParent(parent, false);
         var t = go.AddComponent<Text>(); t.font = font; t.fontSize = size; t.color = c; t.alignment = a; t.text = s;
         t.horizontalOverflow = HorizontalWrapMode.Overflow; t.verticalOverflow = VerticalWrapMode.Overflow;

@@ -32,7 +32,7 @@ public class RightHand : MonoBehaviour
 
     public static RightHand Create(Transform parent)
     {
-        var go = new GameObject("RightHand") { layer = 8 };
+        var go = new GameObject("RightHand") { layer = PixelView.HandLayer };
         go.transform.SetParent(parent, false);
         var rh = go.AddComponent<RightHand>();
         rh.Build();
@@ -42,9 +42,9 @@ public class RightHand : MonoBehaviour
     void Build()
     {
         root = new GameObject("RightRoot").transform;
-        root.gameObject.layer = 8;
+        root.gameObject.layer = PixelView.HandLayer;
         root.SetParent(transform, false);
-        var spriteGo = new GameObject("sprite") { layer = 8 };
+        var spriteGo = new GameObject("sprite") { layer = PixelView.HandLayer };
         spriteGo.transform.SetParent(root, false);
         sr = spriteGo.AddComponent<SpriteRenderer>();
         sr.sharedMaterial = Hand.Mat2D;
@@ -368,7 +368,7 @@ public class RightHand : MonoBehaviour
                 // Projected size of 0.2 world units in frame units, with 270 spanning the vertical
                 // view. For example, at a 60° field of view and distance 5: 0.2 / 5.77 · 270 ≈
                 // 9.4.
-                float world = 0.2f / (2 * d * Mathf.Tan(PixelView.I.baseFov * 0.5f * Mathf.Deg2Rad)) * 270f;
+                float world = 0.2f / (2 * d * Mathf.Tan(PixelView.I.baseFov * 0.5f * Mathf.Deg2Rad)) * PixelView.H;
                 ScreenFx.I.DrawBall(f.Value, Mathf.Clamp(world, 1.5f, 30));
                 // The trail flame sits 0.4 units behind the ball.
                 var trail = ScreenFx.WorldToFrame(b.p - b.v.normalized * 0.4f);

@@ -24,7 +24,7 @@ public class ScreenFx : MonoBehaviour
 
     public static ScreenFx Create(Transform parent)
     {
-        var go = new GameObject("ScreenFx") { layer = 8 };
+        var go = new GameObject("ScreenFx") { layer = PixelView.HandLayer };
         go.transform.SetParent(parent, false);
         var fx = go.AddComponent<ScreenFx>();
         fx.Build();
@@ -52,7 +52,7 @@ public class ScreenFx : MonoBehaviour
         // substitute.
         if (vp.z <= 0.05f) return null;
         // Maps viewport 0..1 to frame units, e.g. the top-right corner gives (240, 135).
-        return new Vector2((vp.x - 0.5f) * 480, (vp.y - 0.5f) * 270);
+        return new Vector2((vp.x - 0.5f) * PixelView.W, (vp.y - 0.5f) * PixelView.H);
     }
 
     public void Sparks(Vector2 at, int n, float speed, float life)
