@@ -213,7 +213,7 @@ public class CallScene : MonoBehaviour {
         q.transform.SetParent(g.transform, false);
         // Size in metres is pixels over pxPerM; e.g. a texture 64 px wide at 32 px/m comes out 2 m
         // wide. t must not be null here.
-        q.transform.localScale = new Vector3((int)t.width / pxPerM, (int)t.height / pxPerM, 1);
+        q.transform.localScale = new Vector3(t.width / pxPerM, t.height / pxPerM, 1);
         q.AddComponent<MeshFilter>().sharedMesh = Quad();
         var mr = q.AddComponent<MeshRenderer>();
         // A material passed in makes pal and bright ignored. Otherwise every sprite gets a
@@ -493,7 +493,7 @@ public class CallScene : MonoBehaviour {
         var heartT = Tex("Hand/L3_heart");
         var handT = Tex("Hand/L5_fingers");
         // A new texture is made on every call, and the caller owns it.
-        var t = new Texture2D((int)back.width, (int)back.height, TextureFormat.RGBA32, false) {
+        var t = new Texture2D(back.width, back.height, TextureFormat.RGBA32, false) {
             filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp,
         };
         var px = back.GetPixels32();

@@ -393,12 +393,12 @@ public partial class Level : MonoBehaviour {
             // sits 0.012 m above the floor and is 0.14 m wide (0.07 m each side of the boundary).
             foreach (var d in new[]{Dirs[1], Dirs[0]})
                 if (cells.TryGetValue(p + d, out var other) && other != kv.Value) {
-                    var perp = Vector3.Cross(Vector3.up, new Vector3((float)d.x,0,(float)d.y));
-                    var center = new Vector3(p.x+0.5f,0.012f,p.y+0.5f) + new Vector3((float)d.x,0,(float)d.y)*0.5f;
-                    AddQuad("__line", center-perp*0.5f-new Vector3((float)d.x,0,(float)d.y)*0.07f,
-                            center+perp*0.5f-new Vector3((float)d.x,0,(float)d.y)*0.07f,
-                            center+perp*0.5f+new Vector3((float)d.x,0,(float)d.y)*0.07f,
-                            center-perp*0.5f+new Vector3((float)d.x,0,(float)d.y)*0.07f);
+                    var perp = Vector3.Cross(Vector3.up, new Vector3(d.x,0,d.y));
+                    var center = new Vector3(p.x+0.5f,0.012f,p.y+0.5f) + new Vector3(d.x,0,d.y)*0.5f;
+                    AddQuad("__line", center-perp*0.5f-new Vector3(d.x,0,d.y)*0.07f,
+                            center+perp*0.5f-new Vector3(d.x,0,d.y)*0.07f,
+                            center+perp*0.5f+new Vector3(d.x,0,d.y)*0.07f,
+                            center-perp*0.5f+new Vector3(d.x,0,d.y)*0.07f);
                 }
         }
 

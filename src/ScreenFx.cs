@@ -101,7 +101,7 @@ public class ScreenFx : MonoBehaviour
                 float f = k / (float)steps;
                 if (s.sparks && k % 3 != 0) continue;
                 var c = pal[Mathf.Clamp((int)(f * 3) + (s.sparks ? 1 : 0), 0, pal.Length - 1)];
-                Fill((Vector2.Lerp(s.a, s.b, f)), s.r * (1 - f * 0.5f), c);
+                Fill(Vector2.Lerp(s.a, s.b, f), s.r * (1 - f * 0.5f), c);
             }
         }
         // Particles are updated and drawn in separate passes. Drag removes 3·dt of velocity per
@@ -127,8 +127,8 @@ public class ScreenFx : MonoBehaviour
         // Drawn last so they sit on top: a pal[2] rim around a pal[0] core.
         foreach (var b in balls)
         {
-            Fill((b.p), b.r, pal[2]);
-            Fill((b.p), b.r * 0.6f, pal[0]);
+            Fill(b.p, b.r, pal[2]);
+            Fill(b.p, b.r * 0.6f, pal[0]);
         }
         balls.Clear();
         tex.SetPixels32(buf);
