@@ -151,11 +151,10 @@ public class Hand : MonoBehaviour
         if (warmerT < 0) return;
         warmerT += dt;
         var dest = new Vector2(68, 2);
-        // This local hides the field of the same name. It is the off-screen start, 120 left and
-        // 170 below dest.
-        var off = dest + new Vector2(-120, -170);
-        Vector2 p = warmerT < 0.2f ? Vector2.Lerp(off, dest, warmerT / 0.2f)
-            : warmerT < 0.8f ? dest : Vector2.Lerp(dest, off, (warmerT - 0.2f - 0.6f) / 0.2f);
+        // The off-screen start, 120 left and 170 below dest.
+        var offscreen = dest + new Vector2(-120, -170);
+        Vector2 p = warmerT < 0.2f ? Vector2.Lerp(offscreen, dest, warmerT / 0.2f)
+            : warmerT < 0.8f ? dest : Vector2.Lerp(dest, offscreen, (warmerT - 0.2f - 0.6f) / 0.2f);
         warmerSr.transform.localPosition = new Vector3(Snap(p.x), Snap(p.y), 0);
         // The overlay pulls the flames only while it is holding still.
         if (warmerT > 0.2f && warmerT < 0.8f) { fire.suck = 0.05f; fire.suckTarget = dest + new Vector2(80, 70); }

@@ -58,9 +58,9 @@ public class HudUI : MonoBehaviour
             plates.Add(img);
             var txt = MakeText(node.transform, "", 13, AliceCol, TextAnchor.MiddleCenter);
             txt.horizontalOverflow = HorizontalWrapMode.Wrap;
-            var bg = txt.rectTransform;
+            var trt = txt.rectTransform;
             // Text is inset 10px at the sides and 3px top and bottom inside its plate.
-            bg.anchorMin = Vector2.zero; bg.anchorMax = Vector2.one; bg.offsetMin = new Vector2(10, 3); bg.offsetMax = new Vector2(-10, -3);
+            trt.anchorMin = Vector2.zero; trt.anchorMax = Vector2.one; trt.offsetMin = new Vector2(10, 3); trt.offsetMax = new Vector2(-10, -3);
             plateTexts.Add(txt);
         }
         var fuse = new GameObject("fuse", typeof(RectTransform)); fuse.layer = PixelView.UILayer;

@@ -117,8 +117,7 @@ public class RightHand : MonoBehaviour
     /// </summary>
     Vector2 FrameToScreen(Vector2 canvasTopLeft)
     {
-        var o = (Vector2)root.localPosition + new Vector2(canvasTopLeft.x, 214 - canvasTopLeft.y);
-        return o;
+        return (Vector2)root.localPosition + new Vector2(canvasTopLeft.x, 214 - canvasTopLeft.y);
     }
 
     class Ballp { public Vector3 p, v; public float t; public HashSet<Enemy> hit = new(); }
@@ -168,9 +167,9 @@ public class RightHand : MonoBehaviour
         // Impulses are applied once, scaled by 30, then cleared.
         offVel += impulse * 30;
         impulse = Vector2.zero;
-        const float k2 = 300f;
+        const float stiffness = 300f;
         // Damped spring toward target: stiffness 300, with velocity decaying by exp(-18·dt).
-        offVel += (target - off) * k2 * dt;
+        offVel += (target - off) * stiffness * dt;
         offVel *= Mathf.Exp(-18 * dt);
         off += offVel * dt;
         var tr = tremorT > 0 ? Random.insideUnitCircle * 3 : Vector2.zero;
